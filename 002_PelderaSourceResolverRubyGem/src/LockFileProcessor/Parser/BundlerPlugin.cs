@@ -1,0 +1,33 @@
+using System.Collections.Generic;
+
+namespace Peldera.SourceResolver.RubyGem.LockFileProcessor.Parser;
+
+public sealed class BundlerPlugin : IBundlerSource
+{
+    public BundlerPlugin(IDictionary<string, IList<string>> options)
+    {
+        Name = options.GetKeyOrDefault("name");
+        string versionValue = options.GetKeyOrDefault("version");
+        
+        if(versionValue != null)
+            Version = new DTO.GemVersion(versionValue);
+    }
+    
+    public string Name { get; set; }
+    public DTO.GemVersion Version { get; set; }
+
+    /// <summary>
+    /// The lock entry's "remote" key becomes "uri" here; a missing remote stores null under "uri".
+    /// </summary>
+    public static IBundlerSource FromLock(IDictionary<string, IList<string>> options)
+    {
+        IDictionary<string, IList<string>> pluginOptions = options;
+                
+        pluginOptions =
+            pluginOptions.RemoveKey("remote", out IList<string> uri);
+
+        pluginOptions["uri"] = uri;
+
+        return new BundlerPlugin(pluginOptions);
+    }
+}
