@@ -148,7 +148,7 @@ public sealed class RubyGemsDependencyResolver : IDependencyResolver
             // The lock file goes to a temp path so the scanned project directory is never written
             // to.
             var manifestLockFilePath = _userContext.GetTempFilePath();
-            var commandResult = await _commandExecutorService.RunLockCreationCommand(relativeFilePath,
+            var commandResult = await _commandExecutorService.RunLockCreationCommand(fullManifestPath,
                 manifestLockFilePath, _developmentScopesList);
             // A failed command is only logged; processing still runs, and a missing output file
             // then surfaces through the catch as Failed.
