@@ -212,7 +212,7 @@ namespace ScaResolver
             _logger.Info($"Scan Id: {scanResponse.ScanId}");
             // BypassExitCode terminates the process, so the summary below is printed only for
             // successful scans unless bypass is on, in which case Exit(0) still ends the run here.
-            if (scanResponse.ScanStatusCode != ScanStatusCode.Success)
+            if (scanResponse.ScanStatusCode != ScanStatusCode.Completed)
             {
                 _logger.Info( $"Scan was not successful with status: {scanResponse.ScanStatusCode}");
                 BypassExitCode(opts,4);
@@ -264,7 +264,7 @@ namespace ScaResolver
         private static async Task RunCloudLogic(IComponentContext container, ScaAppResult reportResult, ScaResolverConfiguration opts)
         {
             _logger.Info($"Scan Id: {reportResult.ScanId}");
-            if (reportResult.ScanStatusCode != ScanStatusCode.Success)
+            if (reportResult.ScanStatusCode != ScanStatusCode.Completed)
             {
                 _logger.Info( $"Scan was not successful with status: {reportResult.ScanStatusCode}");
                 BypassExitCode(opts,4);

@@ -79,8 +79,8 @@ namespace ScaResolver.ScanExecutor
                 // With cloud analysis disabled the only output is the evidence file. No project is
                 // created and no SAST scan runs, so the returned result carries just the Completed
                 // status.
-                var sourceResolverResult = await _sourceResolver.ScanProjectAsync(scanPath, scanArguments);
-                SaveEvidenceResults(sourceResolverResult, saveEvidencePath);
+                var evidenceResult = await _sourceResolver.ScanProjectAsync(scanPath, scanArguments);
+                SaveEvidenceResults(evidenceResult, saveEvidencePath);
 
                 return new ScaAppResult
                 {

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -17,13 +16,6 @@ namespace Peldera.Infra
 
         public static bool EqualsIgnoreCase(this string value, string other) =>
             string.Equals(value, other, StringComparison.OrdinalIgnoreCase);
-
-        /// <summary>
-        /// Upper-cases the first letter of each word, e.g. "policies" gives "Policies".
-        /// </summary>
-        public static string ToPascalCase(this string value, CultureInfo culture) =>
-            string.Concat(value.Split(' ', '_', '-').Where(w => w.Length > 0)
-                .Select(w => char.ToUpper(w[0], culture) + w.Substring(1)));
     }
 
     public static class CollectionExtensions

@@ -1,0 +1,123 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using Newtonsoft.Json;
+using Peldera.SourceResolver;
+using Xunit;
+
+namespace Security.Tests
+{
+    /// <summary>
+    /// Runs the built ScaResolver executable, as a user does: Main ends the process with its exit code.
+    /// </summary>
+    public class CliTests
+    {
+        private readonly string _folder = Directory.CreateTempSubdirectory().FullName;
+
+        internal static (int ExitCode, string Output) RunScaResolver(string workingDirectory, params string[] args)
+        {
+            var startInfo = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "ScaResolver"))
+            {
+                WorkingDirectory = workingDirectory,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true
+            };
+            foreach (var arg in args)
+            {
+                startInfo.ArgumentList.Add(arg);
+            }
+
+            using var process = Process.Start(startInfo)!;
+            var error = process.StandardError.ReadToEndAsync();
+            var output = process.StandardOutput.ReadToEnd();
+            process.WaitForExit();
+            return (process.ExitCode, output + error.Result);
+        }
+
+        private (int ExitCode, string Output) Run(params string[] args) => RunScaResolver(_folder, args);
+
+        private string WriteRubyProject()
+        {
+            var project = Directory.CreateDirectory(Path.Combine(_folder, "project")).FullName;
+            File.WriteAllText(Path.Combine(project, "Gemfile"), "gem 'rack-test'\n");
+            File.WriteAllText(Path.Combine(project, "Gemfile.lock"), string.Join("\n",
+                "GEM", "  remote: https://rubygems.org/", "  specs:", "    rack (2.2.8)", "    rack-test (2.1.0)",
+                "      rack (>= 1.3)", "", "DEPENDENCIES", "  rack-test", ""));
+            return project;
+        }
+
+        [Theory]
+        [InlineData("version")]
+        [InlineData("--version")]
+        public void Version_prints_the_version_and_exits_0(string verb)
+        {
+            var (exitCode, output) = Run(verb);
+
+            Assert.Equal(0, exitCode);
+            Assert.Matches(@"^DormeVia Resolver \d+\.\d+\.\d+", output);
+        }
+
+        [Theory]
+        [InlineData("--help")]
+        [InlineData("-h")]
+        public void Help_prints_the_verbs_and_exits_0(string flag)
+        {
+            var (exitCode, output) = Run(flag);
+
+            Assert.Equal(0, exitCode);
+            Assert.Contains("DormeVia Resolver tool.", output);
+            Assert.Contains("offline", output);
+        }
+
+        [Fact]
+        public void Wrong_option_prints_the_help_and_exits_5()
+        {
+            var (exitCode, output) = Run("offline", "--no-such-option");
+
+            Assert.Equal(5, exitCode);
+            Assert.Contains("no-such-option", output);
+            Assert.Contains("--scan-path", output);
+        }
+
+        [Fact]
+        public void Flag_wins_over_the_ini_value_and_the_ini_fills_the_rest()
+        {
+            var ini = Path.Combine(_folder, "custom.ini");
+            File.WriteAllText(ini, $"[Logging]\nLogsDirectory = {_folder}/ini-logs\nLogLevel = Debug\n");
+
+            var (_, output) = Run("offline", "--config_path", ini, "--logs_directory", $"{_folder}/flag-logs",
+                "-s", WriteRubyProject());
+
+            Assert.Contains($"Writing logs to {_folder}/flag-logs", output);
+            Assert.Contains("Command-line arguments:", output);
+            Assert.True(Directory.EnumerateFiles($"{_folder}/flag-logs").Any());
+        }
+
+        [Fact]
+        public void Offline_scan_saves_the_gems_as_json()
+        {
+            var resultPath = Path.Combine(_folder, "out", "result.json");
+
+            var (exitCode, output) = Run("offline", "-s", WriteRubyProject(), "-r", resultPath, "-n", "ruby",
+                "--logs-directory", Path.Combine(_folder, "logs"));
+
+            Assert.Equal(0, exitCode);
+            Assert.Contains(resultPath, output);
+            var gems = JsonConvert.DeserializeObject<SourceResolverResult>(File.ReadAllText(resultPath))
+                .DependencyResolutionResults.Single().Dependencies;
+            Assert.Equal("rack-test 2.1.0", gems.Select(d => $"{d.Name} {d.Version}").Single());
+            Assert.Equal("rack 2.2.8", gems[0].Dependencies.Select(d => $"{d.Name} {d.Version}").Single());
+        }
+
+        [Fact]
+        public void Password_after_its_option_is_masked_in_the_logged_command_line()
+        {
+            var (_, output) = Run("offline", "-s", WriteRubyProject(), "--sast-password", "hunter2", "--log-level", "Debug",
+                "--logs-directory", Path.Combine(_folder, "logs"));
+
+            Assert.Contains("--sast-password ************* --log-level", output);
+            Assert.DoesNotContain("hunter2", output);
+        }
+    }
+}
