@@ -11,24 +11,31 @@ using Xunit;
 namespace Security.Tests
 {
     /// <summary>
-    /// The cloud service replacement from stubs/, started once on a free loopback port.
+    /// A replacement from stubs/, started once per test class on a free loopback port.
     /// </summary>
-    public sealed class CloudServiceFixture : IAsyncLifetime
+    public abstract class StubServiceFixture<TStore> : IAsyncLifetime
     {
         private WebApplication _app;
 
         public string Url { get; private set; }
-        public CloudStore Store => _app.Services.GetRequiredService<CloudStore>();
+        public TStore Store => _app.Services.GetRequiredService<TStore>();
+
+        protected abstract WebApplication Create(string urls);
 
         public async Task InitializeAsync()
         {
-            _app = ScaCloudService.Program.Create(new[]
-                { "--Urls=http://127.0.0.1:0", "--User=alice", "--Password=secret", "--Account=acme" });
+            _app = Create("--Urls=http://127.0.0.1:0");
             await _app.StartAsync();
             Url = _app.Urls.Single();
         }
 
         public Task DisposeAsync() => _app.DisposeAsync().AsTask();
+    }
+
+    public sealed class CloudServiceFixture : StubServiceFixture<CloudStore>
+    {
+        protected override WebApplication Create(string urls) =>
+            ScaCloudService.Program.Create(new[] { urls, "--User=alice", "--Password=secret", "--Account=acme" });
     }
 
     public class OnlineScanTests : IClassFixture<CloudServiceFixture>

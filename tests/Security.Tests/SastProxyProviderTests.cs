@@ -1,10 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.IO.Compression;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using Newtonsoft.Json;
 using Peldera.Logging.Logger;
 using Peldera.SastCorrelationInfra;
 using Peldera.SastCorrelationInfra.Interfaces;
@@ -13,19 +13,27 @@ using Xunit;
 
 namespace Security.Tests
 {
-    public class SastProxyProviderTests : IDisposable
+    /// <summary>
+    /// The proxy-engine route, through the real proxy client, against the SAST replacement from stubs/.
+    /// </summary>
+    public class SastProxyProviderTests : IDisposable, IClassFixture<SastServiceFixture>
     {
         private readonly string _folder = Directory.CreateTempSubdirectory().FullName;
-        private readonly RecordingProxyClient _proxyClient = new RecordingProxyClient();
+        private readonly SastServiceFixture _sast;
+
+        public SastProxyProviderTests(SastServiceFixture sast)
+        {
+            _sast = sast;
+        }
 
         public void Dispose() => Directory.Delete(_folder, true);
 
         private ISastProxyProvider CreateProvider(params SastSupportedLanguages[] unsupported)
         {
-            var configuration = new TestSastConfiguration { Unsupported = unsupported };
-            var server = new SastServerProvider(new SastClientsProvider(configuration),
-                LogManager.GetLogger(typeof(SastServerProvider)), default, configuration);
-            return new SastProxyProvider(_proxyClient, server, configuration);
+            var configuration = new TestSastConfiguration { Unsupported = unsupported, SastProxyHost = _sast.Url };
+            var logger = LogManager.GetLogger(typeof(SastProxyProviderTests));
+            var server = new SastServerProvider(new SastClientsProvider(configuration), logger, default, configuration);
+            return new SastProxyProvider(new SastProxyClient(configuration, logger), server, configuration);
         }
 
         private void Write(string relativePath, string text = "x")
@@ -43,13 +51,15 @@ namespace Security.Tests
             Write("web/site.js");
             Write("README.txt");
 
-            var result = await CreateProvider(SastSupportedLanguages.JavaScript).RunSastProxyScanAsync(_folder, CancellationToken.None);
+            var scanId = Guid.NewGuid();
+            var result = await CreateProvider(SastSupportedLanguages.JavaScript).RunSastProxyScanAsync(_folder, CancellationToken.None, scanId);
 
-            Assert.Equal("scanned", result);
+            var scan = _sast.Store.EngineScans[scanId];
+            Assert.Equal(new[] { "app/main.rb", "lib/Tool.cs" }, scan.Files.OrderBy(n => n));
             Assert.Equal(new[] { SastSupportedLanguages.CSharp, SastSupportedLanguages.Ruby },
-                _proxyClient.Languages.OrderBy(l => l));
-            using var zip = new ZipArchive(new MemoryStream(_proxyClient.Zip));
-            Assert.Equal(new[] { "app/main.rb", "lib/Tool.cs" }, zip.Entries.Select(e => e.FullName).OrderBy(n => n));
+                JsonConvert.DeserializeObject<SastSupportedLanguages[]>(scan.Languages).OrderBy(l => l));
+            Assert.Equal(scan.Results, result);
+            Assert.Contains("lib/Tool.cs", result);
         }
 
         [Fact]
@@ -61,8 +71,18 @@ namespace Security.Tests
                 CreateProvider().RunSastProxyScanAsync(_folder, CancellationToken.None));
             Assert.Equal("path contains no currently supported languages", scan.Message);
             await Assert.ThrowsAsync<NoSupportedLanguagesException>(() =>
-                CreateProvider().CreateSastProxyPackageScanAsync(_folder, "pkg", CancellationToken.None));
-            Assert.Null(_proxyClient.Zip);
+                CreateProvider().CreateSastProxyPackageScanAsync(_folder, "empty-pkg", CancellationToken.None));
+            Assert.DoesNotContain(_sast.Store.EngineScans.Values, s => s.PackageId == "empty-pkg");
+        }
+
+        [Fact]
+        public async Task Package_scan_sends_the_zip_under_the_package_id()
+        {
+            Write("app/main.rb");
+
+            await CreateProvider().CreateSastProxyPackageScanAsync(_folder, "pkg-1", CancellationToken.None);
+
+            Assert.Equal("app/main.rb", _sast.Store.EngineScans.Values.Single(s => s.PackageId == "pkg-1").Files.Single());
         }
 
         [Fact]
@@ -71,13 +91,12 @@ namespace Security.Tests
             Write("src/main.rb");
             Write("cxsca-sast-results.json", "[{\"q\":1}]");
 
-            var result = await CreateProvider().RunSastProxyScanAsync(_folder, CancellationToken.None);
+            var scanId = Guid.NewGuid();
+            var result = await CreateProvider().RunSastProxyScanAsync(_folder, CancellationToken.None, scanId);
 
             Assert.Equal("[{\"q\":1}]", result);
-            Assert.Null(_proxyClient.Zip);
-            using var gzip = new GZipStream(new MemoryStream(Convert.FromBase64String(_proxyClient.Published.SastRawResults)),
-                CompressionMode.Decompress);
-            Assert.Equal("[{\"q\":1}]", new StreamReader(gzip).ReadToEnd());
+            Assert.False(_sast.Store.EngineScans.ContainsKey(scanId));
+            Assert.Equal("[{\"q\":1}]", _sast.Store.Published[scanId]);
         }
 
         [Theory]
@@ -94,35 +113,7 @@ namespace Security.Tests
             // No server answers on the discard port, so the server route gives no results and the
             // folder is never scanned.
             Assert.Null(result);
-            Assert.Null(_proxyClient.Zip);
-        }
-
-        private sealed class RecordingProxyClient : ISastProxyClient
-        {
-            public byte[] Zip;
-            public SastSupportedLanguages[] Languages;
-            public SastResultsDto Published;
-
-            public Task<string> RunSastProxyScanAsync(byte[] scanZipFile, SastSupportedLanguages[] languages, Guid scanId,
-                CancellationToken cancellationToken)
-            {
-                Zip = scanZipFile;
-                Languages = languages;
-                return Task.FromResult("scanned");
-            }
-
-            public Task CreateSastProxyPackageScanAsync(byte[] scanZipFile, string packageId, SastSupportedLanguages[] languages,
-                CancellationToken cancellationToken)
-            {
-                Zip = scanZipFile;
-                return Task.CompletedTask;
-            }
-
-            public Task<bool> PublishSastResultsAsync(Guid scanId, SastResultsDto sastResultsDto, CancellationToken cancellationToken)
-            {
-                Published = sastResultsDto;
-                return Task.FromResult(true);
-            }
+            Assert.DoesNotContain(_sast.Store.EngineScans.Values, s => s.Files.Contains("main.rb"));
         }
     }
 
