@@ -92,8 +92,10 @@ namespace Security.Tests
         [InlineData("unreadable", "secret", "", 4)]
         [InlineData("rack", "wrong", "", 3)]
         [InlineData("rack", "wrong", "--bypass-exitcode", 0)]
+        [InlineData("rack", "$SCA_TEST_PASSWORD", "", 0)]
         public void Exit_code_follows_the_result(string gem, string password, string flag, int expected)
         {
+            Environment.SetEnvironmentVariable("SCA_TEST_PASSWORD", "secret");
             var project = WriteProject(gem, gem == "nokogiri" ? "1.13.3" : "2.2.8");
             if (gem == "unreadable")
             {
