@@ -56,7 +56,7 @@ namespace ScaCloudService
             api.MapPost("/scans/{scanId:guid}/manifests", async (Guid scanId, HttpRequest request) =>
             {
                 var files = (await request.ReadFormAsync()).Files;
-                store.Manifests.AddOrUpdate(scanId, files.Select(f => f.FileName).ToList(), (_, _) => files.Select(f => f.FileName).ToList());
+                store.Manifests[scanId] = files.Select(f => f.FileName).ToList();
                 return Results.Ok(new { files.Count });
             });
             api.MapGet("/risk-reports/{id:guid}/summary", (Guid id) => store.ByReport(id) is { } scan ? Results.Ok(scan.Summary) : Results.NotFound());

@@ -70,18 +70,14 @@ namespace ScaAppClient
         public async Task<Guid> GetOrCreateProjectAsync(string projectName)
         {
             var response = await _connection.ExecuteAsync(new RestRequest("projects", Method.GET).AddQueryParameter("name", projectName));
-            if (response.IsSuccessful)
-            {
-                return JsonConvert.DeserializeObject<ProjectDto>(response.Content).Id;
-            }
-
             if (response.StatusCode == HttpStatusCode.NotFound)
             {
                 response = await _connection.ExecuteAsync(ScaAppConnection.JsonRequest("projects", Method.POST, new ProjectDto { Name = projectName }));
-                if (response.IsSuccessful)
-                {
-                    return JsonConvert.DeserializeObject<ProjectDto>(response.Content).Id;
-                }
+            }
+
+            if (response.IsSuccessful)
+            {
+                return JsonConvert.DeserializeObject<ProjectDto>(response.Content).Id;
             }
 
             throw new ProjectCreationException($"Project '{projectName}' could not be found or created: {ScaAppConnection.Describe(response)}");

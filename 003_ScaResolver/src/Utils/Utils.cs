@@ -10,10 +10,11 @@ namespace ScaResolver.Utils
         /// <summary>
         /// Replaces every character a file name cannot hold, path separators included, with '_'.
         /// </summary>
+        private static readonly char[] InvalidFileNameChars =
+            Path.GetInvalidFileNameChars().Concat(new[] { '/', '\\' }).ToArray();
+
         public static string SanitizeFileName(string name) =>
-            new((name ?? string.Empty)
-                .Select(c => Path.GetInvalidFileNameChars().Contains(c) || c == '/' || c == '\\' ? '_' : c)
-                .ToArray());
+            new((name ?? string.Empty).Select(c => InvalidFileNameChars.Contains(c) ? '_' : c).ToArray());
     }
 
     public interface IEnvironmentVariableResolver
