@@ -111,6 +111,19 @@ namespace Security.Tests
         }
 
         [Fact]
+        public void Online_scan_without_cloud_analysis_saves_the_evidence_and_exits_0()
+        {
+            var evidencePath = Path.Combine(_folder, "ev.json");
+
+            var (exitCode, output) = Run("-s", WriteRubyProject(), "-n", "ev", "-l", "--save-evidence-path", evidencePath,
+                "-a", "acme", "-u", "alice", "-p", "secret", "--logs-directory", Path.Combine(_folder, "logs"));
+
+            Assert.Equal(0, exitCode);
+            Assert.Contains($"Resolved packages information was saved in the {evidencePath} file.", output);
+            Assert.Contains("rack-test", File.ReadAllText(evidencePath));
+        }
+
+        [Fact]
         public void Password_after_its_option_is_masked_in_the_logged_command_line()
         {
             var (_, output) = Run("offline", "-s", WriteRubyProject(), "--sast-password", "hunter2", "--log-level", "Debug",

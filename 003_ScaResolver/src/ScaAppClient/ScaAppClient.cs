@@ -35,7 +35,7 @@ namespace ScaAppClient
         public ScanStatusCode ScanStatusCode { get; set; }
         public RiskReportSummaryDto RiskReportSummary { get; set; }
         public IReadOnlyCollection<RiskReportWarningDto> RiskReportWarnings { get; set; }
-        public IReadOnlyCollection<PolicyDto> PolicyEvaluation { get; set; }
+        public IReadOnlyCollection<PolicyDto> PolicyEvaluation { get; set; } = Array.Empty<PolicyDto>();
         public string RiskReportUrl { get; set; }
     }
 
