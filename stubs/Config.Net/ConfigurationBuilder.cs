@@ -12,7 +12,7 @@ namespace Config.Net
         private readonly Dictionary<string, string> _values = new(StringComparer.OrdinalIgnoreCase);
 
         /// <summary>
-        /// Reads "key = value" lines; a key is found by its own name or as "Section.key". Lines
+        /// Reads "key = value" lines; a key is found by its own name, whatever its section. Lines
         /// starting with ';' or '#' are comments. A missing file leaves every property at its default.
         /// </summary>
         public ConfigurationBuilder<T> UseIniFile(string path)
@@ -22,18 +22,11 @@ namespace Config.Net
                 return this;
             }
 
-            var section = string.Empty;
             foreach (var rawLine in File.ReadAllLines(path))
             {
                 var line = rawLine.Trim();
                 if (line.Length == 0 || line.StartsWith(';') || line.StartsWith('#'))
                 {
-                    continue;
-                }
-
-                if (line.StartsWith('[') && line.EndsWith(']'))
-                {
-                    section = line[1..^1].Trim();
                     continue;
                 }
 
@@ -43,13 +36,7 @@ namespace Config.Net
                     continue;
                 }
 
-                var key = split[0].Trim();
-                var value = split[1].Trim().Trim('"');
-                _values[key] = value;
-                if (section.Length > 0)
-                {
-                    _values[section + "." + key] = value;
-                }
+                _values[split[0].Trim()] = split[1].Trim().Trim('"');
             }
 
             return this;
@@ -69,11 +56,6 @@ namespace Config.Net
 
         protected override object Invoke(MethodInfo targetMethod, object[] args)
         {
-            if (!targetMethod.Name.StartsWith("get_"))
-            {
-                throw new NotSupportedException($"Only property getters are bound, not {targetMethod.Name}");
-            }
-
             var type = targetMethod.ReturnType;
             if (!Values.TryGetValue(targetMethod.Name[4..], out var value) || value.Length == 0)
             {

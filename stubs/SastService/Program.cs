@@ -37,7 +37,7 @@ namespace SastService
 
             app.MapPost("/cxrestapi/auth/identity/connect/token", (HttpRequest request) =>
                 store.IsUser(request.Form["username"], request.Form["password"])
-                    ? Results.Ok(new { access_token = store.NewToken(), token_type = "Bearer" })
+                    ? Results.Ok(new { access_token = store.NewToken() })
                     : Results.BadRequest(new { error = "invalid_grant" }));
             app.MapPost("/cxrestapi/auth/identity/login", (LoginDto login, HttpResponse response) =>
             {
@@ -55,19 +55,13 @@ namespace SastService
             rest.MapGet("/auth/teams", () => store.Data.Teams.Select(t => new { id = t.Id, fullName = t.FullName }));
             rest.MapGet("/projects", (string projectName, long? teamId) => store.Data.Projects
                 .Where(p => p.Name == projectName && (teamId == null || p.TeamId == teamId))
-                .Select(p => new { id = p.Id, name = p.Name, teamId = p.TeamId }));
+                .Select(p => new { id = p.Id, name = p.Name }));
             rest.MapGet("/sast/scans", (string scanStatus, long projectId) => store.Data.Scans
                 .Where(s => s.ProjectId == projectId && scanStatus == "Finished")
                 .Select(s => new { id = s.Id, dateAndTime = new { engineFinishedOn = DateTime.Now.AddMinutes(-s.FinishedMinutesAgo).ToString("s") } }));
             rest.MapGet("/sast/scans/{id:long}/resultsStatistics", (long id) =>
                 store.Data.Scans.FirstOrDefault(s => s.Id == id) is { } scan
-                    ? Results.Ok(new
-                    {
-                        highSeverity = scan.Results.Count(r => r.Severity == "High"),
-                        mediumSeverity = scan.Results.Count(r => r.Severity == "Medium"),
-                        lowSeverity = scan.Results.Count(r => r.Severity == "Low"),
-                        infoSeverity = scan.Results.Count(r => r.Severity == "Info")
-                    })
+                    ? Results.Ok(new { infoSeverity = scan.Results.Count(r => r.Severity == "Info") })
                     : Results.NotFound());
 
             app.MapPost("/CxWebInterface/Audit/CxAuditWebService.asmx", async (HttpRequest request) =>
@@ -93,7 +87,7 @@ namespace SastService
         }
     }
 
-    public sealed record LoginDto(string UserName, string Password, int ProviderId);
+    public sealed record LoginDto(string UserName, string Password);
 
     public sealed record RawResultsDto(string SastRawResults);
 
@@ -165,7 +159,7 @@ namespace SastService
             var result = new XElement(Tempuri + (operation + "Result"));
             if (!_sessions.ContainsKey((string)call.Element(Tempuri + "sessionId") ?? string.Empty) || scan == null)
             {
-                result.Add(new XElement(Tempuri + "IsSuccesfull", false), new XElement(Tempuri + "ErrorMessage", "Unknown session or scan"));
+                result.Add(new XElement(Tempuri + "IsSuccesfull", false));
             }
             else if (operation == "GetResultSummary")
             {
@@ -178,10 +172,6 @@ namespace SastService
                 result.Add(new XElement(Tempuri + "IsSuccesfull", true), new XElement(Tempuri + "ResultCollection",
                     new XElement(Tempuri + "Results", scan.Results.Select(r => new XElement(Tempuri + "CxWSSingleResultData",
                         typeof(Finding).GetProperties().Select(p => new XElement(Tempuri + p.Name, p.GetValue(r))))))));
-            }
-            else
-            {
-                result.Add(new XElement(Tempuri + "IsSuccesfull", false), new XElement(Tempuri + "ErrorMessage", $"{operation} is not served"));
             }
 
             return new XDocument(new XElement(SoapEnvelope + "Envelope", new XAttribute(XNamespace.Xmlns + "soap", SoapEnvelope.NamespaceName),

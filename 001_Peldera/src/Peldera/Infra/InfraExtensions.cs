@@ -33,8 +33,6 @@ namespace Peldera.Infra
         /// Blocks until the task ends and rethrows its own exception, not an AggregateException.
         /// </summary>
         public static void Await(this Task task) => task.GetAwaiter().GetResult();
-
-        public static T Await<T>(this Task<T> task) => task.GetAwaiter().GetResult();
     }
 
     public static class DirectoryUtils

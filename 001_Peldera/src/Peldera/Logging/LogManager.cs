@@ -37,10 +37,7 @@ namespace Peldera.Logging.Logger
         public ExtendedLoggerFactory(CustomLoggerConfiguration configuration)
         {
             _configuration = configuration;
-            var level = configuration.LogEventLevel ?? "Info";
-            _minimumLevel = level.StartsWith("Information", StringComparison.OrdinalIgnoreCase)
-                ? 2
-                : Math.Max(0, Array.FindIndex(Levels, l => l.Equals(level, StringComparison.OrdinalIgnoreCase)));
+            _minimumLevel = Array.FindIndex(Levels, l => l.Equals(configuration.LogEventLevel, StringComparison.OrdinalIgnoreCase));
             if (!string.IsNullOrEmpty(configuration.LogFileLocation))
             {
                 Directory.CreateDirectory(configuration.LogFileLocation);

@@ -30,9 +30,9 @@ public sealed class RubyGemsCommandExecutorService : IRubyGemsCommandExecutorSer
         _logger = logger;
     }
 
-    public async Task<bool> IsGemAvailable() => (await Run("gem", "--version", null)).Success;
+    public async Task<bool> IsGemAvailable() => (await Run("gem", "--version")).Success;
 
-    public async Task<bool> IsBundlerAvailable() => (await Run("bundle", "--version", null)).Success;
+    public async Task<bool> IsBundlerAvailable() => (await Run("bundle", "--version")).Success;
 
     /// <summary>
     /// Locks the Gemfile into the given lock file path, leaving the project folder untouched; the
@@ -49,8 +49,7 @@ public sealed class RubyGemsCommandExecutorService : IRubyGemsCommandExecutorSer
         return Run(startInfo);
     }
 
-    private Task<CommandResult> Run(string command, string arguments, string workingDirectory) =>
-        Run(new ProcessStartInfo(command, arguments) { WorkingDirectory = workingDirectory ?? string.Empty });
+    private Task<CommandResult> Run(string command, string arguments) => Run(new ProcessStartInfo(command, arguments));
 
     private async Task<CommandResult> Run(ProcessStartInfo startInfo)
     {
