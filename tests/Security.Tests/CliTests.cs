@@ -37,15 +37,21 @@ namespace Security.Tests
 
         private (int ExitCode, string Output) Run(params string[] args) => RunScaResolver(_folder, args);
 
-        private string WriteRubyProject()
+        /// <summary>
+        /// A "project" folder below folder whose Gemfile asks for gem and whose Gemfile.lock lists specs.
+        /// </summary>
+        internal static string WriteRubyProject(string folder, string gem, params string[] specs)
         {
-            var project = Directory.CreateDirectory(Path.Combine(_folder, "project")).FullName;
-            File.WriteAllText(Path.Combine(project, "Gemfile"), "gem 'rack-test'\n");
+            var project = Directory.CreateDirectory(Path.Combine(folder, "project")).FullName;
+            File.WriteAllText(Path.Combine(project, "Gemfile"), $"gem '{gem}'\n");
             File.WriteAllText(Path.Combine(project, "Gemfile.lock"), string.Join("\n",
-                "GEM", "  remote: https://rubygems.org/", "  specs:", "    rack (2.2.8)", "    rack-test (2.1.0)",
-                "      rack (>= 1.3)", "", "DEPENDENCIES", "  rack-test", ""));
+                new[] { "GEM", "  remote: https://rubygems.org/", "  specs:" }.Concat(specs.Select(s => "    " + s))
+                    .Concat(new[] { "", "DEPENDENCIES", "  " + gem, "" })));
             return project;
         }
+
+        private string WriteRubyProject() =>
+            WriteRubyProject(_folder, "rack-test", "rack (2.2.8)", "rack-test (2.1.0)", "  rack (>= 1.3)");
 
         [Theory]
         [InlineData("version")]

@@ -50,15 +50,8 @@ namespace Security.Tests
 
         private string ProjectName => Path.GetFileName(_folder);
 
-        private string WriteProject(string gem, string version)
-        {
-            var project = Directory.CreateDirectory(Path.Combine(_folder, "project")).FullName;
-            File.WriteAllText(Path.Combine(project, "Gemfile"), $"gem '{gem}'\n");
-            File.WriteAllText(Path.Combine(project, "Gemfile.lock"), string.Join("\n",
-                "GEM", "  remote: https://rubygems.org/", "  specs:", $"    {gem} ({version})", "      rexml (>= 3)",
-                "    rexml (3.2.6)", "", "DEPENDENCIES", $"  {gem}", ""));
-            return project;
-        }
+        private string WriteProject(string gem, string version) =>
+            CliTests.WriteRubyProject(_folder, gem, $"{gem} ({version})", "  rexml (>= 3)", "rexml (3.2.6)");
 
         private (int ExitCode, string Output) Run(string verb, string password, params string[] args) =>
             CliTests.RunScaResolver(_folder, new[]

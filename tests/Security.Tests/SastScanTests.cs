@@ -27,13 +27,7 @@ namespace Security.Tests
             _cloud = cloud;
         }
 
-        private string WriteProject()
-        {
-            var project = Directory.CreateDirectory(Path.Combine(_folder, "project")).FullName;
-            File.WriteAllText(Path.Combine(project, "Gemfile"), "gem 'rexml'\n");
-            File.WriteAllText(Path.Combine(project, "Gemfile.lock"), "GEM\n  specs:\n    rexml (3.2.6)\n\nDEPENDENCIES\n  rexml\n");
-            return project;
-        }
+        private string WriteProject() => CliTests.WriteRubyProject(_folder, "rexml", "rexml (3.2.6)");
 
         private string[] Sast(string password, string projectFlag, string project) => new[]
             { "--sast-server", _sast.Url, "--sast-username", "sast", "--sast-password", password, projectFlag, project };
