@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
@@ -28,9 +29,9 @@ namespace Security.Tests
 
         public void Dispose() => Directory.Delete(_folder, true);
 
-        private ISastProxyProvider CreateProvider(params SastSupportedLanguages[] unsupported)
+        private ISastProxyProvider CreateProvider(string proxyHost = null, params SastSupportedLanguages[] unsupported)
         {
-            var configuration = new TestSastConfiguration { Unsupported = unsupported, SastProxyHost = _sast.Url };
+            var configuration = new TestSastConfiguration { Unsupported = unsupported, SastProxyHost = proxyHost ?? _sast.Url };
             var logger = LogManager.GetLogger(typeof(SastProxyProviderTests));
             var server = new SastServerProvider(new SastClientsProvider(configuration), logger, default, configuration);
             return new SastProxyProvider(new SastProxyClient(configuration, logger), server, configuration);
@@ -52,7 +53,7 @@ namespace Security.Tests
             Write("README.txt");
 
             var scanId = Guid.NewGuid();
-            var result = await CreateProvider(SastSupportedLanguages.JavaScript).RunSastProxyScanAsync(_folder, CancellationToken.None, scanId);
+            var result = await CreateProvider(null, SastSupportedLanguages.JavaScript).RunSastProxyScanAsync(_folder, CancellationToken.None, scanId);
 
             var scan = _sast.Store.EngineScans[scanId];
             Assert.Equal(new[] { "app/main.rb", "lib/Tool.cs" }, scan.Files.OrderBy(n => n));
@@ -83,6 +84,8 @@ namespace Security.Tests
             await CreateProvider().CreateSastProxyPackageScanAsync(_folder, "pkg-1", CancellationToken.None);
 
             Assert.Equal("app/main.rb", _sast.Store.EngineScans.Values.Single(s => s.PackageId == "pkg-1").Files.Single());
+            await Assert.ThrowsAsync<HttpRequestException>(() =>
+                CreateProvider("http://127.0.0.1:9").CreateSastProxyPackageScanAsync(_folder, "pkg-2", CancellationToken.None));
         }
 
         [Fact]
@@ -114,6 +117,17 @@ namespace Security.Tests
             // folder is never scanned.
             Assert.Null(result);
             Assert.DoesNotContain(_sast.Store.EngineScans.Values, s => s.Files.Contains("main.rb"));
+        }
+
+        [Fact]
+        public async Task Server_route_without_an_authentication_type_logs_in_with_the_password()
+        {
+            var settings = new SastServerSettings(_sast.Url, "sast",
+                new SastServerAuthenticationDetails(null, "sast-secret"), _folder, "11", null, null);
+
+            var result = await CreateProvider().RunSastProxyScanAsync(new SastProxyScanRequest(settings));
+
+            Assert.Contains("SQL_Injection", result);
         }
     }
 

@@ -207,13 +207,15 @@ namespace Peldera.SastCorrelationInfra
             request.AddParameter("scanId", scanId);
             
             IRestResponse response;
-            // If discovery fails in any way, for example a failed DNS lookup or an empty address
-            // list, the request is posted through the host-named client instead.
+            // If discovery fails in any way, for example a failed DNS lookup, an empty address list
+            // or no address answering at all, the request is posted through the host-named client
+            // instead.
             if (_configuration.UseSastEngineDiscovery)
             {
                 try
                 {
-                    response = await SendWithRetriesToAllIpsAsync(request, cancellationToken);
+                    response = await SendWithRetriesToAllIpsAsync(request, cancellationToken)
+                               ?? await SendWithRetriesAsync(this._restClient, request, cancellationToken);
                 }
                 catch (Exception e)
                 {
@@ -268,7 +270,7 @@ namespace Peldera.SastCorrelationInfra
         {
             var resultRequest = new RestRequest(resultsResource);
             var response = await SendWithRetriesAsync(
-                async () => await _restClient.ExecuteGetAsync(resultRequest, default), cancellationToken).ConfigureAwait(false);
+                async () => await _restClient.ExecuteGetAsync(resultRequest, cancellationToken), cancellationToken).ConfigureAwait(false);
             // The body is parsed as JSON, so results come back unchanged only when they arrive as
             // a JSON string literal.
             return ValidateResponse<string>(response);

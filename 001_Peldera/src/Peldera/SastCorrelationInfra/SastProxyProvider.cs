@@ -266,12 +266,13 @@ namespace Peldera.SastCorrelationInfra
                 catch (EngineException engineException)
                 {
                     _logger.Warning("CreateSastProxyPackageScanAsync failed", engineException,
-                        new {Language = languages.ToString(), PackageId = packageId});
+                        new {Language = string.Join(',', languages), PackageId = packageId});
                     throw;
                 }
                 catch (Exception e)
                 {
                     _logger.Error("CreateSastProxyPackageScanAsync failed", e, new {Language = languages, PackageId = packageId});
+                    throw;
                 }
             }
         }

@@ -418,8 +418,8 @@ namespace Peldera.SastCorrelationInfra
 
         /// <summary>
         /// Requests a token with grant_type taken from AuthenticationDetails.Type, or "password"
-        /// when that is null. The secret is added, under the name "password", only when Type equals
-        /// "password" exactly. It returns "Bearer " plus access_token, ready for an Authorization
+        /// when that is null. The secret is added, under the name "password", only when that grant
+        /// type is "password". It returns "Bearer " plus access_token, ready for an Authorization
         /// header.
         /// </summary>
         private async Task<string> Authenticate(RestClient client, SastServerSettings settings)
@@ -430,9 +430,9 @@ namespace Peldera.SastCorrelationInfra
             authRequest.AddParameter("grant_type", settings.AuthenticationDetails.Type ?? "password",
                 ParameterType.GetOrPost);
             authRequest.AddParameter("username", settings.Username, ParameterType.GetOrPost);
-            if (settings.AuthenticationDetails.Type == "password")
+            if ((settings.AuthenticationDetails.Type ?? "password") == "password")
             {
-                authRequest.AddParameter(settings.AuthenticationDetails.Type, settings.AuthenticationDetails.Value, ParameterType.GetOrPost);
+                authRequest.AddParameter("password", settings.AuthenticationDetails.Value, ParameterType.GetOrPost);
             }
             authRequest.AddParameter("scope", "sast_api", ParameterType.GetOrPost);
             authRequest.AddParameter("client_id", ResourceOwner, ParameterType.GetOrPost);
