@@ -100,33 +100,33 @@ namespace Security.Tests
             Assert.True(Directory.EnumerateFiles($"{_folder}/flag-logs").Any());
         }
 
-        [Fact]
-        public void Offline_scan_saves_the_gems_as_json()
+        [Theory]
+        [InlineData("out/result.json")]
+        [InlineData("result.json")]
+        public void Offline_scan_saves_the_gems_as_json(string resultPath)
         {
-            var resultPath = Path.Combine(_folder, "out", "result.json");
-
             var (exitCode, output) = Run("offline", "-s", WriteRubyProject(), "-r", resultPath, "-n", "ruby",
                 "--logs-directory", Path.Combine(_folder, "logs"));
 
             Assert.Equal(0, exitCode);
             Assert.Contains(resultPath, output);
-            var gems = JsonConvert.DeserializeObject<SourceResolverResult>(File.ReadAllText(resultPath))
+            var gems = JsonConvert.DeserializeObject<SourceResolverResult>(File.ReadAllText(Path.Combine(_folder, resultPath)))
                 .DependencyResolutionResults.Single().Dependencies;
             Assert.Equal("rack-test 2.1.0", gems.Select(d => $"{d.Name} {d.Version}").Single());
             Assert.Equal("rack 2.2.8", gems[0].Dependencies.Select(d => $"{d.Name} {d.Version}").Single());
         }
 
-        [Fact]
-        public void Online_scan_without_cloud_analysis_saves_the_evidence_and_exits_0()
+        [Theory]
+        [InlineData("out/ev.json")]
+        [InlineData("ev.json")]
+        public void Online_scan_without_cloud_analysis_saves_the_evidence_and_exits_0(string evidencePath)
         {
-            var evidencePath = Path.Combine(_folder, "ev.json");
-
             var (exitCode, output) = Run("-s", WriteRubyProject(), "-n", "ev", "-l", "--save-evidence-path", evidencePath,
                 "-a", "acme", "-u", "alice", "-p", "secret", "--logs-directory", Path.Combine(_folder, "logs"));
 
             Assert.Equal(0, exitCode);
             Assert.Contains($"Resolved packages information was saved in the {evidencePath} file.", output);
-            Assert.Contains("rack-test", File.ReadAllText(evidencePath));
+            Assert.Contains("rack-test", File.ReadAllText(Path.Combine(_folder, evidencePath)));
         }
 
         [Fact]

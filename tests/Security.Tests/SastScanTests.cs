@@ -38,7 +38,7 @@ namespace Security.Tests
         [InlineData("sast-secret", "CxServer/Legacy", "")]
         public void Offline_scan_saves_the_recent_results_of_the_sast_server(string password, string sastProject, string expected)
         {
-            var sastResult = Path.Combine(_folder, "sast.json");
+            var sastResult = "sast.json";
 
             var (exitCode, _) = CliTests.RunScaResolver(_folder, new[]
                 {
@@ -47,7 +47,7 @@ namespace Security.Tests
                 }.Concat(Sast(password, "--sast-project-name", sastProject)).ToArray());
 
             Assert.Equal(0, exitCode);
-            var saved = File.ReadAllText(sastResult);
+            var saved = File.ReadAllText(Path.Combine(_folder, sastResult));
             if (expected.Length == 0)
             {
                 Assert.Empty(saved);

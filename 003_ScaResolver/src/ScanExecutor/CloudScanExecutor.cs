@@ -302,9 +302,9 @@ namespace ScaResolver.ScanExecutor
             try
             {
                 var directory = Path.GetDirectoryName(saveEvidencePath);
-                // GetDirectoryName returns an empty string for a bare file name. In that case
-                // CreateDirectory is still called with an empty string.
-                if (directory != null && !Directory.Exists(directory))
+                // GetDirectoryName returns an empty string for a bare file name, which needs no
+                // directory.
+                if (!directory.IsNullOrEmpty() && !Directory.Exists(directory))
                 {
                     Directory.CreateDirectory(directory);
                 }

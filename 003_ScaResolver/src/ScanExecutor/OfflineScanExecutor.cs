@@ -65,7 +65,7 @@ namespace ScaResolver.ScanExecutor
             try
             {
                 var directory = Path.GetDirectoryName(saveEvidencePath);
-                if (directory != null && !Directory.Exists(directory))
+                if (!directory.IsNullOrEmpty() && !Directory.Exists(directory))
                 {
                     Directory.CreateDirectory(directory);
                 }
@@ -93,7 +93,7 @@ namespace ScaResolver.ScanExecutor
             try
             {
                 var directory = Path.GetDirectoryName(sastResultsFilePath);
-                if (directory != null && !Directory.Exists(directory))
+                if (!directory.IsNullOrEmpty() && !Directory.Exists(directory))
                 {
                     Directory.CreateDirectory(directory);
                 }
