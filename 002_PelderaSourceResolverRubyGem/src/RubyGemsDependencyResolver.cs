@@ -156,13 +156,17 @@ public sealed class RubyGemsDependencyResolver : IDependencyResolver
             {
                 _logger.Warning($"failed generating the lock file for the manifest {relativeFilePath}", null, commandResult.Output);
             }
-            _lockFileProcessor.ProcessLockFile(_dependencyResolutionService, manifestLockFilePath, false);
-
-            // Cleanup runs only on the success path; if processing throws, the temp file is left
-            // behind.
-            if (_fileSystem.FileExists(manifestLockFilePath))
+            try
             {
-                _fileSystem.DeleteFile(manifestLockFilePath);
+                _lockFileProcessor.ProcessLockFile(_dependencyResolutionService, manifestLockFilePath, false);
+            }
+            finally
+            {
+                // Cleanup runs whether or not processing throws, so no temp file is left behind.
+                if (_fileSystem.FileExists(manifestLockFilePath))
+                {
+                    _fileSystem.DeleteFile(manifestLockFilePath);
+                }
             }
         }
         catch (Exception ex)
