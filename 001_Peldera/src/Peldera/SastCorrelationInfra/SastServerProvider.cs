@@ -45,10 +45,10 @@ namespace Peldera.SastCorrelationInfra
         private const string TeamsApi = "auth/teams";
         private const string ProjectsApi = "projects";
         /// <summary>
-        /// Sent as client_secret in the token request, paired with ResourceOwner as client_id.
+        /// Sent as client_secret in the token request, paired with ClientId as client_id.
         /// </summary>
-        private const string ClientIdentifier = "<client-secret>";
-        private const string ResourceOwner = "resource_owner_sast_client";
+        private const string ClientSecret = "<client-secret>";
+        private const string ClientId = "resource_owner_sast_client";
         private readonly IClientsProvider _clientsProvider;
         /// <summary>
         /// Longest allowed age of a scan's engine finish time for ValidateScanDate to accept it.
@@ -169,20 +169,20 @@ namespace Peldera.SastCorrelationInfra
                 var client = _clientsProvider.GetRestApiClient(settings.SastServerUrl, settings.WebProxy);
 
                 var authToken = await Authenticate(client, settings).ConfigureAwait(false);
-                var projectsRequest = new RestRequest(TeamsApi, Method.GET);
-                projectsRequest.AddHeader("Authorization", authToken); //Set the authorization parameter
-                projectsRequest.AddHeader("Content-Type", "application/json");
+                var teamsRequest = new RestRequest(TeamsApi, Method.GET);
+                teamsRequest.AddHeader("Authorization", authToken); //Set the authorization parameter
+                teamsRequest.AddHeader("Content-Type", "application/json");
 
-                var projectsResponse = await client.ExecuteAsync(projectsRequest).ConfigureAwait(false);
+                var teamsResponse = await client.ExecuteAsync(teamsRequest).ConfigureAwait(false);
 
-                if (!projectsResponse.IsSuccessful)
+                if (!teamsResponse.IsSuccessful)
                 {
                     throw new Exception("Failed getting teams");
                 }
 
-                var projectId = (long)JArray.Parse(projectsResponse.Content)
+                var teamId = (long)JArray.Parse(teamsResponse.Content)
                     .FirstOrDefault(x => x["fullName"].ToString() == teamName)?["id"];
-                return projectId.ToString();
+                return teamId.ToString();
             }
             catch (Exception e)
             {
@@ -272,7 +272,7 @@ namespace Peldera.SastCorrelationInfra
             // Other client instances are called without the header.
             if (resultsClient is CxAuditWebServiceSoapClient client && client.InnerChannel != null)
             {
-                using (new OperationContextScope((IContextChannel) client.InnerChannel))
+                using (new OperationContextScope(client.InnerChannel))
                 {
 
                     var requestMessageProperty = new HttpRequestMessageProperty();
@@ -435,8 +435,8 @@ namespace Peldera.SastCorrelationInfra
                 authRequest.AddParameter("password", settings.AuthenticationDetails.Value, ParameterType.GetOrPost);
             }
             authRequest.AddParameter("scope", "sast_api", ParameterType.GetOrPost);
-            authRequest.AddParameter("client_id", ResourceOwner, ParameterType.GetOrPost);
-            authRequest.AddParameter("client_secret", ClientIdentifier, ParameterType.GetOrPost);
+            authRequest.AddParameter("client_id", ClientId, ParameterType.GetOrPost);
+            authRequest.AddParameter("client_secret", ClientSecret, ParameterType.GetOrPost);
             authRequest.AddParameter("acr_values", "", ParameterType.GetOrPost);
             authRequest.AddParameter("refresh_token", "", ParameterType.GetOrPost);
 
