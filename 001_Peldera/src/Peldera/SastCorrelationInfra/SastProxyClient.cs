@@ -99,10 +99,7 @@ namespace Peldera.SastCorrelationInfra
         /// </summary>
         public async Task<string> RunSastProxyScanAsync(byte[] scanZipFile, SastSupportedLanguages[] sastSupportedLanguages, Guid scanId, CancellationToken cancellationToken)
         {
-            Func<byte[], string, SastSupportedLanguages[], Guid, CancellationToken, Task<SastStartScanResponse>>
-                task = StartPostScanAsync;
-
-            var sastStartScanResponse = await RetryUntilResultOrTimeout(task, scanZipFile,
+            var sastStartScanResponse = await RetryUntilResultOrTimeout(StartPostScanAsync, scanZipFile,
                 sastSupportedLanguages, TimeSpan.FromSeconds(StartScanTimeoutSeconds), scanId, cancellationToken);
 
             await WaitForScanToFinishAsync(sastStartScanResponse.StatusLink, cancellationToken);

@@ -292,16 +292,16 @@ namespace Peldera.SastCorrelationInfra
 
         private async Task<string> ExecuteResultsOnlyScanAsync(SastServerSettings settings)
         {
-            string resultsTextResults = null;
+            string resultsText = null;
             // The callback stores the results in a local, which is returned only when the provider
             // reports success; otherwise a warning is logged and null is returned.
-            if (!await _sastServerProvider.TryGetExploitablePathResultsAsync(settings, (results) => { resultsTextResults = results; }).ConfigureAwait(false))
+            if (!await _sastServerProvider.TryGetExploitablePathResultsAsync(settings, (results) => { resultsText = results; }).ConfigureAwait(false))
             {
                 _logger.Warning("ExecuteResultsOnlyScanAsync failed",null,new {sastProjectId = settings.SastProjectId});
                 return null;
             }
 
-            return resultsTextResults;
+            return resultsText;
         }
         
         /// <summary>
