@@ -21,10 +21,7 @@ public sealed class BundlerPlugin : IBundlerSource
     /// </summary>
     public static IBundlerSource FromLock(IDictionary<string, IList<string>> options)
     {
-        IDictionary<string, IList<string>> pluginOptions = options;
-                
-        pluginOptions =
-            pluginOptions.RemoveKey("remote", out IList<string> uri);
+        var pluginOptions = options.RemoveKey("remote", out IList<string> uri);
 
         pluginOptions["uri"] = uri;
 

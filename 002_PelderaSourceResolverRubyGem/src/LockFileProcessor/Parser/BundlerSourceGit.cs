@@ -31,10 +31,7 @@ public sealed class BundlerSourceGit : IBundlerSource
 
     public static IBundlerSource FromLock(IDictionary<string, IList<string>> options)
     {
-        IDictionary<string, IList<string>> gitOptions = options;
-                
-        gitOptions =
-            gitOptions.RemoveKey("remote", out IList<string> uri);
+        var gitOptions = options.RemoveKey("remote", out IList<string> uri);
 
         gitOptions["uri"] = uri;
 

@@ -24,10 +24,7 @@ public sealed class BundlerSourcePath : IBundlerSource
     /// </summary>
     public static IBundlerSource FromLock(IDictionary<string, IList<string>> options)
     {
-        IDictionary<string, IList<string>> sourceOptions = options;
-                
-        sourceOptions =
-            sourceOptions.RemoveKey("remote", out IList<string> path);
+        var sourceOptions = options.RemoveKey("remote", out IList<string> path);
 
         sourceOptions["path"] = path;
                 

@@ -38,12 +38,12 @@ public sealed class RubyGemsLockFileConverter :
         foreach(var dependency in parser.Dependencies)
         {
             var dependencySpec = dependency.Value;
-            var gemId = GetDependencyForName(parser, dependencySpec.Name);
-            if (gemId == null)
+            var specification = GetDependencyForName(parser, dependencySpec.Name);
+            if (specification == null)
                 continue;
             HandleDependencies(
                 parser,
-                gemId,
+                specification,
                 resolutionService,
                 null, isDevelopment, isDevelopment);
         }
