@@ -306,7 +306,7 @@ namespace ScaResolver
 
         private static ScanArguments GenerateScanArguments(ScaResolverConfiguration opts)
         {
-            var scanArguments = new ScanArguments
+            return new ScanArguments
             {
                 ShouldResolveDependenciesLocally = true,
                 ExcludePatterns = new ScanFilePattern(opts.ExcludePatterns),
@@ -330,8 +330,6 @@ namespace ScaResolver
                 IvyReportTarget = opts.IvyReportTarget,
                 IvyReportFilesDir = opts.IvyReportFilesDir
             };
-
-            return scanArguments;
         }
 
         private static void PrintRiskReportWarnings(

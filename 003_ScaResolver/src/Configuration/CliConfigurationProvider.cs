@@ -94,11 +94,9 @@ namespace ScaResolver.Configuration
 
         private static IScaResolverConfiguration LoadConfiguration(string path)
         {
-            var configuration = new ConfigurationBuilder<IScaResolverConfiguration>()
+            return new ConfigurationBuilder<IScaResolverConfiguration>()
                 .UseIniFile(path)
                 .Build();
-
-            return configuration;
         }
 
         private static string GetDefaultConfigurationPath()
