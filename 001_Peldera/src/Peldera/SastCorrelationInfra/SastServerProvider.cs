@@ -427,10 +427,10 @@ namespace Peldera.SastCorrelationInfra
             var authRequest = new RestRequest(TokenApi, Method.POST);
             authRequest.AddHeader("Content-Type", "application/x-www-form-urlencoded");
 
-            authRequest.AddParameter("grant_type", settings.AuthenticationDetails.Type ?? "password",
-                ParameterType.GetOrPost);
+            var grantType = settings.AuthenticationDetails.Type ?? "password";
+            authRequest.AddParameter("grant_type", grantType, ParameterType.GetOrPost);
             authRequest.AddParameter("username", settings.Username, ParameterType.GetOrPost);
-            if ((settings.AuthenticationDetails.Type ?? "password") == "password")
+            if (grantType == "password")
             {
                 authRequest.AddParameter("password", settings.AuthenticationDetails.Value, ParameterType.GetOrPost);
             }
